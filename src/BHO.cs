@@ -81,7 +81,7 @@ namespace Atlassian.Excalibur {
 
             // Make sure the sidebar is refreshed after registering the protocol.
             MyBandObjectToolbar sidebar =
-            (MyBandObjectToolbar)_webBrowser2.GetProperty("toolbar");
+            (MyBandObjectToolbar)_webBrowser2.GetProperty("sidebar");
             // GetProperty returns null until the toolbar has stored itself, in which case the
             // refresh is skipped.
             if (sidebar != null) {

@@ -3,6 +3,7 @@ using System.ComponentModel;
 using System.Runtime.InteropServices;
 using System.Windows.Forms;
 using System.Drawing;
+using Microsoft.Win32;
 using SHDocVw;
 
 namespace Atlassian.Excalibur {
@@ -359,6 +360,49 @@ namespace Atlassian.Excalibur {
       if (ExplorerAttached != null) {
         ExplorerAttached(this, ea);
       }
+    }
+
+    #endregion
+
+    #region Registration
+
+    /// <summary>
+    /// Writes what the browser reads to list a band class that carries a BandObjectAttribute; a
+    /// class without it is left alone.
+    /// </summary>
+    [ComRegisterFunction]
+    public static void Register(Type t) {
+      BandObjectAttribute band = (BandObjectAttribute)Attribute.GetCustomAttribute(t, typeof(BandObjectAttribute));
+      if (band == null) {
+        return;
+      }
+      string guidText = t.GUID.ToString("B");
+      RegistryKey clsid = Registry.ClassesRoot.CreateSubKey(@"CLSID\" + guidText);
+      clsid.SetValue(null, band.Name);
+      clsid.SetValue("HelpText", band.HelpText ?? "");
+      RegistryKey categories = clsid.CreateSubKey("Implemented Categories");
+      if ((band.Style & BandObjectStyle.Vertical) != 0) {
+        categories.CreateSubKey("{00021493-0000-0000-C000-000000000046}");
+      }
+      if ((band.Style & BandObjectStyle.Horizontal) != 0) {
+        categories.CreateSubKey("{00021494-0000-0000-C000-000000000046}");
+      }
+      if ((band.Style & BandObjectStyle.TaskbarToolBar) != 0) {
+        categories.CreateSubKey("{00021492-0000-0000-C000-000000000046}");
+      }
+      if ((band.Style & BandObjectStyle.ExplorerToolbar) != 0) {
+        Registry.LocalMachine.CreateSubKey(@"Software\Microsoft\Internet Explorer\Toolbar").SetValue(guidText, band.Name);
+      }
+    }
+
+    [ComUnregisterFunction]
+    public static void Unregister(Type t) {
+      if (!Attribute.IsDefined(t, typeof(BandObjectAttribute))) {
+        return;
+      }
+      string guidText = t.GUID.ToString("B");
+      Registry.ClassesRoot.DeleteSubKeyTree(@"CLSID\" + guidText, false);
+      Registry.LocalMachine.CreateSubKey(@"Software\Microsoft\Internet Explorer\Toolbar").DeleteValue(guidText, false);
     }
 
     #endregion
