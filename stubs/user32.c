@@ -13,7 +13,7 @@ int GdipDeleteGraphics(void *graphics);
 static HOOKPROC hooks[MAX_HOOKS];
 static Display *display;
 
-static Display *x(void) {
+static Display *connection(void) {
   if (!display) display = XOpenDisplay(NULL);
   return display;
 }
@@ -23,7 +23,7 @@ static Display *x(void) {
 static Window whole(Window w) {
   Window root, parent, *children;
   unsigned n;
-  if (!XQueryTree(x(), w, &root, &parent, &children, &n)) return w;
+  if (!XQueryTree(connection(), w, &root, &parent, &children, &n)) return w;
   if (children) XFree(children);
   return parent == root ? w : parent;
 }
@@ -31,9 +31,9 @@ static Window whole(Window w) {
 static int rect(Window w, RECT *r, int screen) {
   XWindowAttributes a;
   Window child;
-  if (!XGetWindowAttributes(x(), w, &a)) return 0;
+  if (!XGetWindowAttributes(connection(), w, &a)) return 0;
   r->left = r->top = 0;
-  if (screen) XTranslateCoordinates(x(), w, a.root, 0, 0, &r->left, &r->top, &child);
+  if (screen) XTranslateCoordinates(connection(), w, a.root, 0, 0, &r->left, &r->top, &child);
   r->right = r->left + a.width;
   r->bottom = r->top + a.height;
   return 1;
@@ -44,8 +44,8 @@ int GetWindowRect(Window hWnd, RECT *r) { return rect(whole(hWnd), r, 1); }
 
 static void *dc(Window w) {
   void *graphics = 0;
-  XSync(x(), False);
-  GdipCreateFromXDrawable_linux(w, x(), &graphics);
+  XSync(connection(), False);
+  GdipCreateFromXDrawable_linux(w, connection(), &graphics);
   return graphics;
 }
 
