@@ -36,7 +36,7 @@ namespace Atlassian.Excalibur {
     private bool _ctrlKeyDown = false;
     private bool _shiftKeyDown = false;
     /// <summary>
-    /// Shared hasher, used only to name screenshot files.
+    /// Shared hasher, used only to name screenshot files; callers lock it, as it is not thread-safe.
     /// </summary>
     private static System.Security.Cryptography.MD5CryptoServiceProvider md5 = new System.Security.Cryptography.MD5CryptoServiceProvider();
 
@@ -159,7 +159,10 @@ namespace Atlassian.Excalibur {
       byte[] bytes = m.ToArray();
       m = null;
 
-      byte[] hash = md5.ComputeHash(bytes);
+      byte[] hash;
+      lock (md5) {
+        hash = md5.ComputeHash(bytes);
+      }
       string hashFileName = BitConverter.ToString(hash).Replace("-", ""); 
       string tempPath = System.IO.Path.GetTempPath();
       string path = System.IO.Path.Combine(tempPath, hashFileName + ".png");
@@ -185,7 +188,9 @@ namespace Atlassian.Excalibur {
       if (x != 0 || y != 0 || width < bitmap.Width || height < bitmap.Height) {
         System.Drawing.Rectangle imgArea = new System.Drawing.Rectangle(x, y, 
           Math.Min(width, bitmap.Width - x), Math.Min(height, bitmap.Height - y));
-        bitmap = bitmap.Clone(imgArea, bitmap.PixelFormat);
+        using (System.Drawing.Bitmap full = bitmap) {
+          bitmap = full.Clone(imgArea, full.PixelFormat);
+        }
       }
 
       bitmap.Save(stream, System.Drawing.Imaging.ImageFormat.Png);

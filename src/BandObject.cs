@@ -245,6 +245,7 @@ namespace Atlassian.Excalibur {
       // releases and attaches nothing.
       if (null != BandObjectSite) {
         Marshal.ReleaseComObject(BandObjectSite);
+        BandObjectSite = null;
       }
 
       if (null != Explorer) {
