@@ -94,7 +94,7 @@ namespace Atlassian.Excalibur {
         
         // A new thread-local hook is installed on every non-null site.
         keyProc = new KeyProc(hotkeyListener);
-        _hHook = SetWindowsHookEx(WH_KEYBOARD, keyProc, (IntPtr)0, System.AppDomain.GetCurrentThreadId());
+        _hHook = SetWindowsHookEx(WH_KEYBOARD, keyProc, IntPtr.Zero, System.AppDomain.GetCurrentThreadId());
 
       } else {
         _webBrowser2 = null;
