@@ -73,10 +73,10 @@ namespace Atlassian.Excalibur {
             CoInternetGetSession(IntPtr.Zero, out _session, IntPtr.Zero);
             Guid ICGUID = new Guid("79EAC9E4-BAF9-11CE-8C82-00AA004BA90B");
             _classFactory = new Atlassian.Excalibur.Protocol.EchoCF(typeof(Atlassian.Excalibur.Protocol.EchoProtocol));
-            string pwzclsid = null;
+            string pwzPatterns = null;
             // Registers the excalibur scheme for this process's session only, with no pattern
             // list.
-            _session.RegisterNameSpace(_classFactory, ref ICGUID, "excalibur", 0, ref pwzclsid, 0);
+            _session.RegisterNameSpace(_classFactory, ref ICGUID, "excalibur", 0, ref pwzPatterns, 0);
             registeredProtocol = true;
 
             // Make sure the sidebar is refreshed after registering the protocol.
