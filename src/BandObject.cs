@@ -334,7 +334,7 @@ namespace Atlassian.Excalibur {
           case (uint)Keys.Tab: // Tab or Shift-Tab to traverse controls
           case (uint)Keys.F6: {
             // Only Shift on its own reverses direction; Ctrl+Shift+Tab still moves forward.
-            bool forward = (Control.ModifierKeys == Keys.Shift) ? false : true;
+            bool forward = Control.ModifierKeys != Keys.Shift;
             // Wrap is off, so past the last or first control this returns false and the key falls
             // through to the browser, letting the focus leave the band.
             if (SelectNextControl(ActiveControl, forward, true, true, false)) {
