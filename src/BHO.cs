@@ -1,5 +1,6 @@
 using System;
 using System.Runtime.InteropServices;
+using System.Windows.Forms;
 using Microsoft.Win32;
 using SHDocVw;
 
@@ -109,7 +110,7 @@ namespace Atlassian.Excalibur {
       // Only nCode 0 carries a key event; other codes are passed on untouched.
       if (nCode == 0) {
         switch (wParam.ToInt32()) {
-          case 16: // Shift
+          case (int)Keys.ShiftKey:
             // Bit 31 of lParam is the transition state: 0 when pressed, 1 when released.
             if ((lParam.ToInt32() & 0x80000000) == 0) {
               _shiftKeyDown = true;
@@ -117,14 +118,14 @@ namespace Atlassian.Excalibur {
               _shiftKeyDown = false;
             }
             break;
-          case 17: // Ctrl
+          case (int)Keys.ControlKey:
             if ((lParam.ToInt32() & 0x80000000) == 0) {
               _ctrlKeyDown = true;
             } else {
               _ctrlKeyDown = false;
             }
             break;
-          case 0x42: // B
+          case (int)Keys.B:
             if ((lParam.ToInt32() & 0x80000000) == 0) { // Key is down
               // The modifier state comes from the flags tracked above, so the combination counts
               // only if both modifier presses passed through this hook.
